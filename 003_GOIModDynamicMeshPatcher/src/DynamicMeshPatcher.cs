@@ -29,7 +29,7 @@ namespace GOIMod.DynamicMesh.Patcher
             string pluginPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "GOIMod.DynamicMesh.Plugin.dll");
             if(!File.Exists(pluginPath))
                 return;
-            TypeDefinition dynamicMeshType = AssemblyDefinition.ReadAssembly(pluginPath).MainModule.Types.First(t => t.Name == "DynamicMesh");
+            TypeDefinition dynamicMeshType = AssemblyDefinition.ReadAssembly(pluginPath).MainModule.Types.First(t => t.Name == "DynamicMeshPlugin");
             ILProcessor ilProcessor = startMethod.Body.GetILProcessor();
             try
             {

@@ -4,6 +4,8 @@ namespace GOIMod.Mirror.Plugin
 {
     public partial class MirrorPlugin : MonoBehaviour
     {
+        private Matrix4x4 mat;
+
         private void Start()
         {
             // Scaling x by -1 after the projection flips clip space left to right. The matrix is
