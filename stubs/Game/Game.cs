@@ -47,7 +47,8 @@ public static class Game
         foreach (string name in args.Skip(1))
         {
             var remote = new GameObject(name);
-            remote.AddComponent<RemotePlayer>().PlayerName = name;
+            var remotePlayer = remote.AddComponent<RemotePlayer>();
+            remotePlayer.PlayerName = name;
             Transform bone = remote.transform;
             foreach (string boneName in "dude/mixamorig:Hips/mixamorig:Spine/mixamorig:Spine1/mixamorig:Spine2/mixamorig:Neck/mixamorig:Head".Split('/'))
             {
@@ -55,7 +56,7 @@ public static class Game
                 child.parent = bone;
                 bone = child;
             }
-            plugin.GetMethod("CreateMeshMP").Invoke(null, new object[] { remote.GetComponent<RemotePlayer>() });
+            plugin.GetMethod("CreateMeshMP").Invoke(null, new object[] { remotePlayer });
         }
 
         foreach (var go in GameObject.All)
