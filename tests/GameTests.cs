@@ -101,7 +101,7 @@ public class GameTests : IDisposable
         Write("head.obj", "# a quad and a triangle\nv 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\nv 0.5 2 0\nvt 0 0\nf 1/1/1 2/1/1 3/1/1 4/1/1\nf 4//1 3//1 5//1\n");
         Write("texture.png", Png);
 
-        Assert.Matches(@"mixamorig:Head parent=Player .* scale=\(0.15, 0.15, 0.15\)\n  ObjectLoader\n  MeshFilter vertices=5 triangles=3\n", Run("0"));
+        Assert.Matches(@"mixamorig:Head parent=Player .* scale=\(1.00, 1.00, 1.00\)\n(.*\n)*?testObject parent=mixamorig:Head .* scale=\(0.15, 0.15, 0.15\)\n  ObjectLoader\n  MeshFilter vertices=5 triangles=3\n", Run("0"));
         Assert.Contains("call System.Void GOIMod.DynamicMesh.Plugin.DynamicMeshPlugin::CreateMesh()", Patched("Saviour", "Start"));
 
         File.Delete(Path.Combine(bin, "GOIMod", "head.obj"));
@@ -117,7 +117,7 @@ public class GameTests : IDisposable
 
         string output = Run("0 \"[tag] BOB\" Alice");
 
-        Assert.Matches(@"\[tag\] BOB parent=- (.*\n)*?mixamorig:Head parent=mixamorig:Neck .*\n  ObjectLoader\n  MeshFilter vertices=3 triangles=1\n", output);
+        Assert.Matches(@"\[tag\] BOB parent=- (.*\n)*?mixamorig:Head parent=mixamorig:Neck .*\ntestObject parent=mixamorig:Head .*\n  ObjectLoader\n  MeshFilter vertices=3 triangles=1\n", output);
         Assert.Matches(@"\nAlice parent=- (.*\n)*mixamorig:Head parent=mixamorig:Neck .*scale=\(1.00, 1.00, 1.00\)\ntestPrimitive parent=mixamorig:Head ", output);
     }
 

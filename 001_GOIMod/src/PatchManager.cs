@@ -107,29 +107,31 @@ namespace GOIMod
 
                 // The assembly is read from the game folder and written to a separate Patched
                 // folder, so the original file is left as it was.
-                AssemblyDefinition asm = AssemblyDefinition.ReadAssembly(managedPath + assemblyName, rp);
-
-                // Patchers run in load order on the same definition, each seeing the edits of
-                // those before it. One that throws is skipped and the rest still run.
-                foreach (MethodInfo patch in patches)
+                using (AssemblyDefinition asm = AssemblyDefinition.ReadAssembly(managedPath + assemblyName, rp))
                 {
-                    try
+                    // Patchers run in load order on the same definition, each seeing the edits of
+                    // those before it. One that throws is skipped and the rest still run.
+                    foreach (MethodInfo patch in patches)
                     {
-                        patch.Invoke(null, new object[] { asm });
+                        try
+                        {
+                            patch.Invoke(null, new object[] { asm });
+                        }
+                        catch (Exception e)
+                        {
+                        }
                     }
-                    catch (Exception e)
-                    {
-                    }
-                }
 
-                string exportPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\Patched\";
-                if (!Directory.Exists(exportPath)) Directory.CreateDirectory(exportPath);
-                // The copy is written even if every patcher failed.
-                asm.Write(exportPath + assemblyName);
+                    string exportPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\Patched\";
+                    if (!Directory.Exists(exportPath)) Directory.CreateDirectory(exportPath);
+                    // The copy is written even if every patcher failed.
+                    asm.Write(exportPath + assemblyName);
+                }
             }
             catch (Exception e)
             {
-
+                // A copy that could not be read or written reaches the caller.
+                throw;
             }
         }
 

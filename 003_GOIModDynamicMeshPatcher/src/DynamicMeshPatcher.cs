@@ -29,29 +29,32 @@ namespace GOIMod.DynamicMesh.Patcher
             string pluginPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "GOIMod.DynamicMesh.Plugin.dll");
             if(!File.Exists(pluginPath))
                 return;
-            TypeDefinition dynamicMeshType = AssemblyDefinition.ReadAssembly(pluginPath).MainModule.Types.First(t => t.Name == "DynamicMeshPlugin");
-            ILProcessor ilProcessor = startMethod.Body.GetILProcessor();
-            try
+            using (AssemblyDefinition pluginAssembly = AssemblyDefinition.ReadAssembly(pluginPath))
             {
-                MethodDefinition createMeshMethod = dynamicMeshType.Methods.First(meth => meth.Name == "CreateMesh");
-                // The plugin method must be imported into the game module before the call can
-                // reference it.
-                Instruction callInstruction = ilProcessor.Create(OpCodes.Call, startMethod.Module.ImportReference(createMeshMethod));
-                IEnumerable<Instruction> retInstructions = startMethod.Body.Instructions.Where(i => i.OpCode == OpCodes.Ret).ToList();
-                Instruction firstRet = retInstructions.FirstOrDefault();
-                if (firstRet == null)
-                    return;
-                // The first ret becomes a nop instead of being removed, so branches that target it
-                // still land here and fall through into the inserted call. Later rets are left as
-                // they are and return without calling CreateMesh.
-                firstRet.OpCode = OpCodes.Nop;
-                Instruction newRet = ilProcessor.Create(OpCodes.Ret);
-                ilProcessor.InsertAfter(firstRet, newRet);
-                // The resulting order is nop, call, ret.
-                ilProcessor.InsertBefore(newRet, callInstruction);
-            }
-            catch (Exception)
-            {
+                TypeDefinition dynamicMeshType = pluginAssembly.MainModule.Types.First(t => t.Name == "DynamicMeshPlugin");
+                ILProcessor ilProcessor = startMethod.Body.GetILProcessor();
+                try
+                {
+                    MethodDefinition createMeshMethod = dynamicMeshType.Methods.First(meth => meth.Name == "CreateMesh");
+                    // The plugin method must be imported into the game module before the call can
+                    // reference it.
+                    Instruction callInstruction = ilProcessor.Create(OpCodes.Call, startMethod.Module.ImportReference(createMeshMethod));
+                    IEnumerable<Instruction> retInstructions = startMethod.Body.Instructions.Where(i => i.OpCode == OpCodes.Ret).ToList();
+                    Instruction firstRet = retInstructions.FirstOrDefault();
+                    if (firstRet == null)
+                        return;
+                    // The first ret becomes a nop instead of being removed, so branches that target it
+                    // still land here and fall through into the inserted call. Later rets are left as
+                    // they are and return without calling CreateMesh.
+                    firstRet.OpCode = OpCodes.Nop;
+                    Instruction newRet = ilProcessor.Create(OpCodes.Ret);
+                    ilProcessor.InsertAfter(firstRet, newRet);
+                    // The resulting order is nop, call, ret.
+                    ilProcessor.InsertBefore(newRet, callInstruction);
+                }
+                catch (Exception)
+                {
+                }
             }
         }
     }

@@ -57,7 +57,10 @@ namespace GOIMod.DynamicMesh.Plugin
 			{
 				try
 				{
-					var loader = head.AddComponent<ObjectLoader>();
+					// The model gets its own object under the head, so only the model is scaled.
+					var go = new GameObject("testObject");
+					go.transform.SetParent(head.transform, false);
+					var loader = go.AddComponent<ObjectLoader>();
 					loader.Load(Path.GetDirectoryName(path), Path.GetFileName(path));
 					loader.transform.localScale *= 0.15f;
 

@@ -49,24 +49,24 @@ namespace GOIMod.Mirror.Patcher {
                         // above stays.
                         if (!File.Exists(path))
                             return;
-                        TypeDefinition mirrorPlugin = AssemblyDefinition.ReadAssembly(
-                            path
-                        ).MainModule.Types.First(t => t.Name == "MirrorPlugin");
-                        proc = Start.Body.GetILProcessor();
-                        try {
-                            MethodDefinition attach = mirrorPlugin.Methods.First(meth => meth.Name == "Attach");
-                            Instruction call = proc.Create(OpCodes.Call, Start.Module.ImportReference(attach));
+                        using (AssemblyDefinition pluginAssembly = AssemblyDefinition.ReadAssembly(path)) {
+                            TypeDefinition mirrorPlugin = pluginAssembly.MainModule.Types.First(t => t.Name == "MirrorPlugin");
+                            proc = Start.Body.GetILProcessor();
+                            try {
+                                MethodDefinition attach = mirrorPlugin.Methods.First(meth => meth.Name == "Attach");
+                                Instruction call = proc.Create(OpCodes.Call, Start.Module.ImportReference(attach));
 
-                            Instruction ret = Start.Body.Instructions.Where(i => i.OpCode == OpCodes.Ret).ToList().FirstOrDefault();
-                            if (ret == null)
-                                return;
-                            // Reusing the old ret as a nop keeps branches that target it valid;
-                            // they now fall through into the Attach call before the new ret.
-                            ret.OpCode = OpCodes.Nop;
-                            Instruction ret2 = proc.Create(OpCodes.Ret);
-                            proc.InsertAfter(ret, ret2);
-                            proc.InsertBefore(ret2, call);
-                        } catch (Exception e) {
+                                Instruction ret = Start.Body.Instructions.Where(i => i.OpCode == OpCodes.Ret).ToList().FirstOrDefault();
+                                if (ret == null)
+                                    return;
+                                // Reusing the old ret as a nop keeps branches that target it valid;
+                                // they now fall through into the Attach call before the new ret.
+                                ret.OpCode = OpCodes.Nop;
+                                Instruction ret2 = proc.Create(OpCodes.Ret);
+                                proc.InsertAfter(ret, ret2);
+                                proc.InsertBefore(ret2, call);
+                            } catch (Exception e) {
+                            }
                         }
                     }
                 }

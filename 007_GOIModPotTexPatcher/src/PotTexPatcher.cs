@@ -24,18 +24,21 @@ namespace GOIMod.PotTex.Patcher
             string pluginPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "GOIMod.PotTex.Plugin.dll");
             if(!File.Exists(pluginPath))
                 return;
-            TypeDefinition potTexType = AssemblyDefinition.ReadAssembly(pluginPath).MainModule.Types.First(t => t.Name == "PotTexPlugin");
-            MethodDefinition createMeshMethod = potTexType.Methods.First(meth => meth.Name == "CreateMesh");
-            Instruction firstRet = startMethod.Body.Instructions.FirstOrDefault(i => i.OpCode == OpCodes.Ret);
-            if (firstRet == null)
-                return;
-            // As in DynamicMeshPatcher, the first ret becomes a nop that falls through into the call
-            // and a new ret.
-            ILProcessor ilProcessor = startMethod.Body.GetILProcessor();
-            firstRet.OpCode = OpCodes.Nop;
-            Instruction newRet = ilProcessor.Create(OpCodes.Ret);
-            ilProcessor.InsertAfter(firstRet, newRet);
-            ilProcessor.InsertBefore(newRet, ilProcessor.Create(OpCodes.Call, startMethod.Module.ImportReference(createMeshMethod)));
+            using (AssemblyDefinition pluginAssembly = AssemblyDefinition.ReadAssembly(pluginPath))
+            {
+                TypeDefinition potTexType = pluginAssembly.MainModule.Types.First(t => t.Name == "PotTexPlugin");
+                MethodDefinition createMeshMethod = potTexType.Methods.First(meth => meth.Name == "CreateMesh");
+                Instruction firstRet = startMethod.Body.Instructions.FirstOrDefault(i => i.OpCode == OpCodes.Ret);
+                if (firstRet == null)
+                    return;
+                // As in DynamicMeshPatcher, the first ret becomes a nop that falls through into the call
+                // and a new ret.
+                ILProcessor ilProcessor = startMethod.Body.GetILProcessor();
+                firstRet.OpCode = OpCodes.Nop;
+                Instruction newRet = ilProcessor.Create(OpCodes.Ret);
+                ilProcessor.InsertAfter(firstRet, newRet);
+                ilProcessor.InsertBefore(newRet, ilProcessor.Create(OpCodes.Call, startMethod.Module.ImportReference(createMeshMethod)));
+            }
         }
     }
 }

@@ -109,6 +109,11 @@ namespace UnityEngine
             }
         }
 
+        public void SetParent(Transform parent, bool worldPositionStays)
+        {
+            this.parent = parent;
+        }
+
         // Walks down the children by a "/"-separated path of names.
         public Transform Find(string path)
         {
