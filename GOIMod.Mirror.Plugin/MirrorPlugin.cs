@@ -36,8 +36,8 @@ namespace GOIMod.Mirror.Plugin
 
         public static void Attach()
         {
-            var cam = UnityEngine.Camera.main.gameObject.GetComponent<MirrorPlugin>();
-            if (cam == null)
+            var mirror = UnityEngine.Camera.main.gameObject.GetComponent<MirrorPlugin>();
+            if (mirror == null)
             {
                 UnityEngine.Camera.main.gameObject.AddComponent<MirrorPlugin>();
             }

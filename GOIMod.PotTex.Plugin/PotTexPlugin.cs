@@ -30,8 +30,8 @@ namespace GOIMod.PotTex.Plugin
             {
                 goTest = GameObject.CreatePrimitive(PrimitiveType.Plane);
                 goTest.name = "testPrimitive2";
-                var goCollider = goTest.GetComponent<Renderer>();
-                goCollider.material.color = new Color(1.0f, 1.0f, 1.0f, 1.0f);
+                var goRenderer = goTest.GetComponent<Renderer>();
+                goRenderer.material.color = new Color(1.0f, 1.0f, 1.0f, 1.0f);
 
                 // The parent is set first so the local rotation, scale and position below are
                 // measured from the pot.
