@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
-using System.Collections.Generic;
 
 namespace GOIMod.DynamicMesh.Patcher
 {
@@ -39,8 +38,7 @@ namespace GOIMod.DynamicMesh.Patcher
                     // The plugin method must be imported into the game module before the call can
                     // reference it.
                     Instruction callInstruction = ilProcessor.Create(OpCodes.Call, startMethod.Module.ImportReference(createMeshMethod));
-                    IEnumerable<Instruction> retInstructions = startMethod.Body.Instructions.Where(i => i.OpCode == OpCodes.Ret).ToList();
-                    Instruction firstRet = retInstructions.FirstOrDefault();
+                    Instruction firstRet = startMethod.Body.Instructions.FirstOrDefault(i => i.OpCode == OpCodes.Ret);
                     if (firstRet == null)
                         return;
                     // The first ret becomes a nop instead of being removed, so branches that target it

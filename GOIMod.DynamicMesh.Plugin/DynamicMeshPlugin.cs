@@ -44,8 +44,7 @@ namespace GOIMod.DynamicMesh.Plugin
 					var mat = new Material(Shader.Find("Transparent/Cutout/VertexLit"));
 					mat.mainTexture = tex;
 
-					var renderer = go.GetComponent<Renderer>();
-					renderer.material = mat;
+					goRenderer.material = mat;
 
 					return true;
 				}

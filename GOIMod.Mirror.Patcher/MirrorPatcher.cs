@@ -20,7 +20,7 @@ namespace GOIMod.Mirror.Patcher {
         public static void Patch(AssemblyDefinition assembly) {
             TypeDefinition PlayerControl = assembly.MainModule.GetType("PlayerControl");
             if (PlayerControl != null) {
-                MethodDefinition FixedUpdate = PlayerControl.Methods.FirstOrDefault((MethodDefinition meth) => meth.Name == "FixedUpdate");
+                MethodDefinition FixedUpdate = PlayerControl.Methods.FirstOrDefault(meth => meth.Name == "FixedUpdate");
                 if (FixedUpdate == null)
                     return;
                 ILProcessor proc = FixedUpdate.Body.GetILProcessor();
@@ -42,7 +42,7 @@ namespace GOIMod.Mirror.Patcher {
 
                 TypeDefinition CameraControl = assembly.MainModule.GetType("CameraControl");
                 if (CameraControl != null) {
-                    MethodDefinition Start = CameraControl.Methods.FirstOrDefault((MethodDefinition meth) => meth.Name == "Start");
+                    MethodDefinition Start = CameraControl.Methods.FirstOrDefault(meth => meth.Name == "Start");
                     if (Start != null) {
                         string path = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "GOIMod.Mirror.Plugin.dll");
                         // Without the plugin the camera is left unpatched, but the mouse flip
@@ -56,7 +56,7 @@ namespace GOIMod.Mirror.Patcher {
                                 MethodDefinition attach = mirrorPlugin.Methods.First(meth => meth.Name == "Attach");
                                 Instruction call = proc.Create(OpCodes.Call, Start.Module.ImportReference(attach));
 
-                                Instruction ret = Start.Body.Instructions.Where(i => i.OpCode == OpCodes.Ret).ToList().FirstOrDefault();
+                                Instruction ret = Start.Body.Instructions.FirstOrDefault(i => i.OpCode == OpCodes.Ret);
                                 if (ret == null)
                                     return;
                                 // Reusing the old ret as a nop keeps branches that target it valid;

@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace GOIMod.Mirror.Plugin
 {
-    public partial class MirrorPlugin : MonoBehaviour
+    public class MirrorPlugin : MonoBehaviour
     {
         private Matrix4x4 mat;
 
@@ -25,21 +25,21 @@ namespace GOIMod.Mirror.Plugin
         {
             // A mirrored projection reverses triangle winding, so culling must be inverted or
             // front faces would be culled.
-            global::UnityEngine.GL.invertCulling = true;
+            GL.invertCulling = true;
         }
 
         private void OnPostRender()
         {
             // Restored after rendering so other cameras draw with normal culling.
-            global::UnityEngine.GL.invertCulling = false;
+            GL.invertCulling = false;
         }
 
         public static void Attach()
         {
-            var mirror = UnityEngine.Camera.main.gameObject.GetComponent<MirrorPlugin>();
+            var mirror = Camera.main.gameObject.GetComponent<MirrorPlugin>();
             if (mirror == null)
             {
-                UnityEngine.Camera.main.gameObject.AddComponent<MirrorPlugin>();
+                Camera.main.gameObject.AddComponent<MirrorPlugin>();
             }
         }
     }

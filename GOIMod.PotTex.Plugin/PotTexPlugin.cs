@@ -52,8 +52,7 @@ namespace GOIMod.PotTex.Plugin
 
                 material = new Material(Shader.Find("Transparent/Cutout/VertexLit"));
                 material.mainTexture = texture;
-                var renderer = goTest.GetComponent<Renderer>();
-                renderer.material = material;
+                goRenderer.material = material;
             }
             catch (Exception)
             {

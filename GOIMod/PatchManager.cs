@@ -76,8 +76,7 @@ namespace GOIMod
 
         public static void AddAssemblyPath()
         {
-            AppDomain currentDomain = AppDomain.CurrentDomain;
-            currentDomain.AssemblyResolve += new ResolveEventHandler(LoadFromSameFolder);
+            AppDomain.CurrentDomain.AssemblyResolve += LoadFromSameFolder;
         }
 
         public static void PatchAll()
@@ -145,8 +144,7 @@ namespace GOIMod
             // here.
             if (!File.Exists(assemblyPath)) return null;
 
-            Assembly assembly = Assembly.LoadFrom(assemblyPath);
-            return assembly;
+            return Assembly.LoadFrom(assemblyPath);
         }
     }
 }
