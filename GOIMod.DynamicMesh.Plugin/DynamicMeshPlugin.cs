@@ -29,7 +29,7 @@ namespace GOIMod.DynamicMesh.Plugin
 					go.name = "testPrimitive";
 
 					var goRenderer = go.GetComponent<Renderer>();
-					goRenderer.material.color = new Color(1f, 1f, 1f, 1f);
+					goRenderer.material.color = Color.white;
 
 					go.transform.parent = head.transform;
 					go.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);

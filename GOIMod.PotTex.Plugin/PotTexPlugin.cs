@@ -31,7 +31,7 @@ namespace GOIMod.PotTex.Plugin
                 goTest = GameObject.CreatePrimitive(PrimitiveType.Plane);
                 goTest.name = "testPrimitive2";
                 var goRenderer = goTest.GetComponent<Renderer>();
-                goRenderer.material.color = new Color(1.0f, 1.0f, 1.0f, 1.0f);
+                goRenderer.material.color = Color.white;
 
                 // The parent is set first so the local rotation, scale and position below are
                 // measured from the pot.

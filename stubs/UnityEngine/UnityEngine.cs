@@ -205,6 +205,8 @@ namespace UnityEngine
             this.b = b;
             this.a = a;
         }
+
+        public static Color white { get { return new Color(1f, 1f, 1f, 1f); } }
     }
 
     public struct Vector3
